@@ -1,4 +1,4 @@
-using PelnoNo.Models.Lookups;
+using DalmeTor.Models.Lookups;
 using Microsoft.Data.SqlClient;
 using System.Data;
 

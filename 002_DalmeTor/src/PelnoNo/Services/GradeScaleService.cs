@@ -25,7 +25,7 @@ namespace PelnoNo.Services
         {
             try
             {
-                var descriptors = await _repository.GetDescriptorsAsync(filter);
+                var descriptors = await _repository.GetDescriptorsAsync();
                 return ApiResponseDTO<List<GradeDescriptorDTO>>.Ok(descriptors);
             }
             catch (Exception ex)

@@ -106,5 +106,13 @@ namespace DalmeTor.Models.Information
         public DateTime? Date { get; set; }
 
         public string Description { get; set; }
+
+        public string? Title { get; set; }
+        public DateTime StartDate { get; set; }
+        public DateTime EndDate { get; set; }
+        public string? Type { get; set; }
+        public bool IsActive { get; set; }
+        public DateTime? CreatedAt { get; set; }
+        public DateTime? UpdatedAt { get; set; }
     }
 }

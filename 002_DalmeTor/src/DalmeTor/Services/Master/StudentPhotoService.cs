@@ -1,5 +1,5 @@
-using DalmeTor.Data;
-using DalmeTor.DTOs.Master;
+using PelnoNo.Data;
+using PelnoNo.DTOs.Master;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -11,7 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace DalmeTor.Services.Master 
+namespace PelnoNo.Services.Master 
 {
     /// <summary>
     /// Builds photo grid rows and the expected photo path and file name for each student. Paths

@@ -157,7 +157,7 @@ namespace PelnoNo.Controllers.Master
                     _ => "application/octet-stream"
                 };
 
-                return PhysicalFile(photoPath, mimeType);
+                return PhysicalFile(Path.GetFullPath(photoPath), mimeType);
             }
             catch (Exception ex)
             {

@@ -3,10 +3,9 @@ using PelnoNo.Data;
 using PelnoNo.DTOs.Admin;
 using PelnoNo.Models.Admin;
 using PelnoNo.Models.Assessment;
-using PelnoNo.Models.Finance;
-using PelnoNo.Models.Information;
+using DalmeTor.Models.Finance;
+using DalmeTor.Models.Information;
 using System.Data;
-using PelnoNo.Models.Academic;
 using System.Text.Json;
 using System.Data.Common;
 
@@ -19,7 +18,7 @@ namespace PelnoNo.Repositories.Admin
     /// a plain Exception that carries only a prefix and the original message, so callers cannot
     /// catch on the original exception type.
     /// </summary>
-    public class AdminRepository : IAdminRepository
+    public class AdminRepository : IAdminRepository, IGradeScaleRepository
     {
         private readonly SchoolDbContext _context;
 

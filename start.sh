@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Starts MariaDB, the SQL Server stand-in and then the API on http://127.0.0.1:5080 (Ctrl+C stops
+# all three).
+set -eo pipefail
+cd "$(dirname "$0")"
+source scripts/services.sh
+start_services
+cd 002_DalmeTor/src
+dotnet run

@@ -37,6 +37,7 @@ sealed class Session
                     inTx = false;
                 }
                 var w = new BinaryWriter(new MemoryStream());
+                TdsType.PacketData = packetSize - 8;
                 switch (type)
                 {
                     case Tds.PreLogin: PreLogin(w); break;
@@ -230,7 +231,7 @@ sealed class Session
                 var mps = ps.Skip(2).Select(p => new MySqlParameter(p.Name.StartsWith('@') ? p.Name : "@" + p.Name, ToMy(p.Value))).ToArray();
                 if (ok = RunText(sql, mps, w, true)) ReturnStatus(w);
             }
-            else if (name != null && !name.StartsWith("sp_", StringComparison.OrdinalIgnoreCase))
+            else if (name != null && !System.Text.RegularExpressions.Regex.IsMatch(name, @"^(sys\.)?sp_(prep|execute$|unprepare|cursor|reset)", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 ok = CallProc(name, ps, w);
             else
             {
@@ -475,8 +476,8 @@ sealed class Session
             case MySqlDbType.Guid: return TdsType.Guid();
             case MySqlDbType.Binary: case MySqlDbType.VarBinary: case MySqlDbType.TinyBlob: case MySqlDbType.Blob:
             case MySqlDbType.MediumBlob: case MySqlDbType.LongBlob: case MySqlDbType.Geometry:
-                return TdsType.VarBinaryMax();
-            default: return TdsType.NVarCharMax();
+                return TdsType.VarBinary(rows.Any(r => r[i] is byte[] { Length: > 8000 }));
+            default: return TdsType.NVarChar(rows.Any(r => r[i] != null && TdsType.ToStr(r[i]!).Length > 4000));
         }
     }
 

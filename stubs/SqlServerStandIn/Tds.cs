@@ -90,6 +90,10 @@ static class Tds
 /// <summary>One TDS TYPE_INFO: reads/writes the type description and values of that type.</summary>
 sealed class TdsType
 {
+    /// <summary>Packet payload size of the reply being written: PLP chunks are cut so that none crosses a packet
+    /// boundary (SqlClient 6 misreads chunk data that spans packets; SQL Server aligns them the same way).</summary>
+    [ThreadStatic] public static int PacketData;
+
     public byte Code;
     public int MaxLen;
     public byte Prec, Scale;
@@ -102,8 +106,8 @@ sealed class TdsType
     public static TdsType DateTime2() => new() { Code = 0x2A, Scale = 7 };
     public static TdsType Date() => new() { Code = 0x28 };
     public static TdsType Time() => new() { Code = 0x29, Scale = 7 };
-    public static TdsType NVarCharMax() => new() { Code = 0xE7, MaxLen = 0xFFFF, Collation = Tds.Collation };
-    public static TdsType VarBinaryMax() => new() { Code = 0xA5, MaxLen = 0xFFFF };
+    public static TdsType NVarChar(bool max) => new() { Code = 0xE7, MaxLen = max ? 0xFFFF : 8000, Collation = Tds.Collation };
+    public static TdsType VarBinary(bool max) => new() { Code = 0xA5, MaxLen = max ? 0xFFFF : 8000 };
     public static TdsType Guid() => new() { Code = 0x24, MaxLen = 16 };
 
     static int DecLen(int p) => p <= 9 ? 5 : p <= 19 ? 9 : p <= 28 ? 13 : 17;
@@ -264,7 +268,13 @@ sealed class TdsType
             {
                 if (data == null) { w.Write(ulong.MaxValue); return; }
                 w.Write((ulong)data.Length);
-                if (data.Length > 0) { w.Write((uint)data.Length); w.Write(data); }
+                for (int off = 0, n; off < data.Length; off += n)
+                {
+                    long at = w.BaseStream.Position + 4;
+                    n = Math.Min(data.Length - off, PacketData > 0 ? PacketData - (int)(at % PacketData) : int.MaxValue);
+                    w.Write((uint)n);
+                    w.Write(data, off, n);
+                }
                 w.Write(0u);
                 return;
             }

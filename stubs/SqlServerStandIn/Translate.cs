@@ -273,8 +273,59 @@ static class Translate
                 t = t.Take(o).Concat(t.Skip(e)).ToList();
             }
         }
+        t = Concat(t);
         step.Sql = Gen(t, 0, t.Count);
         return step;
+    }
+
+    /// <summary>
+    /// String concatenation with +: a chain a + b + c becomes CONCAT(a, b, c) when one operand is a string literal
+    /// or the chain is the argument of COUNT(DISTINCT ...). Other + stay arithmetic (types are not known here).
+    /// </summary>
+    static List<Tok> Concat(List<Tok> t)
+    {
+        int TermEnd(int k) // index after the term starting at the significant token k, or -1
+        {
+            if (k >= t.Count) return -1;
+            var x = t[k];
+            int n = Sig(t, k + 1, t.Count);
+            if (x.IsP("(")) return MatchParen(t, k, t.Count) + 1;
+            if (x.K is K.Var or K.Str or K.NStr or K.Num) return k + 1;
+            if (x.K is not (K.Word or K.Bracket or K.Backtick)) return -1;
+            if (x.K == K.Word && n < t.Count && t[n].IsP("(")) return MatchParen(t, n, t.Count) + 1;
+            int e = k + 1;
+            while (n + 1 < t.Count && t[n].IsP(".") && t[n + 1].K is K.Word or K.Bracket or K.Backtick) { e = n + 2; n = Sig(t, e, t.Count); }
+            return e;
+        }
+        var res = new List<Tok>(t);
+        for (int i = 0; i < res.Count; i++)
+        {
+            t = res;
+            int prev = i - 1;
+            while (prev >= 0 && !t[prev].Sig) prev--;
+            if (!t[i].Sig || (prev >= 0 && (t[prev].IsP("+") || t[prev].IsP(".")))) continue;
+            var ops = new List<(int S, int E)>();
+            for (int k = i, e; (e = TermEnd(k)) > 0; )
+            {
+                ops.Add((k, e));
+                int plus = Sig(t, e, t.Count);
+                if (plus >= t.Count || !t[plus].IsP("+")) break;
+                k = Sig(t, plus + 1, t.Count);
+            }
+            if (ops.Count < 2) continue;
+            bool literal = ops.Any(o => o.E == o.S + 1 && t[o.S].K is K.Str or K.NStr);
+            if (!literal && !(prev >= 0 && t[prev].Is("DISTINCT"))) continue;
+            var rep = new List<Tok> { new(K.Word, "CONCAT", 0, 0), new(K.P, "(", 0, 0) };
+            foreach (var (a, b) in ops)
+            {
+                if (rep.Count > 2) rep.Add(new(K.P, ",", 0, 0));
+                rep.AddRange(t.GetRange(a, b - a));
+            }
+            rep.Add(new(K.P, ")", 0, 0));
+            res = t.Take(i).Concat(rep).Concat(t.Skip(ops[^1].E)).ToList();
+            i += 1;
+        }
+        return res;
     }
 
     /// <summary>
@@ -536,11 +587,23 @@ static class Translate
                     i = c;
                     continue;
                 }
+                if ((x.Is("DATEDIFF") || x.Is("DATEADD")) && Args(t, n1, c) is { Count: 3 } a3)
+                {
+                    var part = Gen(t, a3[0].S, a3[0].E).Trim().ToLowerInvariant() switch
+                    {
+                        "yy" or "yyyy" or "year" => "YEAR", "qq" or "q" or "quarter" => "QUARTER", "mm" or "m" or "month" => "MONTH",
+                        "wk" or "ww" or "week" => "WEEK", "hh" or "hour" => "HOUR", "mi" or "n" or "minute" => "MINUTE",
+                        "ss" or "s" or "second" => "SECOND", "ms" or "millisecond" => "MICROSECOND", _ => "DAY",
+                    };
+                    string A(int k) => Gen(t, a3[k].S, a3[k].E).Trim();
+                    sb.Append(x.Is("DATEDIFF") ? $"TIMESTAMPDIFF({part}, {A(1)}, {A(2)})"
+                        : part == "MICROSECOND" ? $"DATE_ADD({A(2)}, INTERVAL ({A(1)}) * 1000 MICROSECOND)" : $"DATE_ADD({A(2)}, INTERVAL ({A(1)}) {part})");
+                    i = c;
+                    continue;
+                }
                 if (x.Is("ISNULL"))
                 {
-                    int commas = 0, d = 0;
-                    for (int k = n1; k < c; k++) { if (t[k].IsP("(")) d++; else if (t[k].IsP(")")) d--; else if (d == 1 && t[k].IsP(",")) commas++; }
-                    sb.Append(commas == 1 ? "IFNULL" : x.T);
+                    sb.Append(Args(t, n1, c).Count == 2 ? "IFNULL" : x.T);
                     continue;
                 }
                 if (Functions.TryGetValue(x.T, out var f)) { sb.Append(f); continue; }
@@ -549,6 +612,20 @@ static class Translate
         }
         while (limits.Count > 0) sb.Append(" LIMIT ").Append(limits.Pop().Limit);
         return sb.ToString();
+    }
+
+    /// <summary>Argument ranges of the call whose parenthesis opens at t[open] and closes at t[close].</summary>
+    static List<(int S, int E)> Args(List<Tok> t, int open, int close)
+    {
+        var res = new List<(int, int)>();
+        int d = 0, st = open + 1;
+        for (int k = open + 1; k < close; k++)
+        {
+            if (t[k].IsP("(")) d++; else if (t[k].IsP(")")) d--;
+            else if (d == 0 && t[k].IsP(",")) { res.Add((st, k)); st = k + 1; }
+        }
+        res.Add((st, close));
+        return res;
     }
 
     static bool IsBitCast(List<Tok> t, int cast, int to)

@@ -37,7 +37,14 @@ GO
 CREATE TABLE IF NOT EXISTS Holidays (
     Id INT AUTO_INCREMENT PRIMARY KEY,
     Date DATETIME NULL,
-    Description VARCHAR(500) NULL
+    Description VARCHAR(500) NULL,
+    Title VARCHAR(200) NULL,
+    StartDate DATETIME NOT NULL,
+    EndDate DATETIME NOT NULL,
+    Type VARCHAR(50) NULL,
+    IsActive BOOLEAN NOT NULL DEFAULT 1,
+    CreatedAt DATETIME NULL,
+    UpdatedAt DATETIME NULL
 )
 GO
 
@@ -216,3 +223,29 @@ CREATE TABLE IF NOT EXISTS SubjectAllocations (
 GO
 
 -- ==================== STUDENTS (StudentPhotoService) ====================
+CREATE TABLE IF NOT EXISTS std_StudentMaster (
+    StudentId INT AUTO_INCREMENT PRIMARY KEY,
+    StudentNumber VARCHAR(50) NOT NULL UNIQUE,
+    FirstName VARCHAR(100) NOT NULL,
+    LastName VARCHAR(100) NOT NULL,
+    OtherName VARCHAR(100) NULL,
+    Gender VARCHAR(20) NULL,
+    DefaultClass VARCHAR(50) NULL,
+    DefaultStream VARCHAR(50) NULL,
+    DefaultHouse VARCHAR(50) NULL,
+    Category VARCHAR(50) NULL,
+    Status VARCHAR(20) NOT NULL DEFAULT 'ACTIVE'
+)
+GO
+
+-- A student's class, stream and category in one term of an academic year.
+CREATE TABLE IF NOT EXISTS std_Enrollment (
+    EnrollmentId INT AUTO_INCREMENT PRIMARY KEY,
+    StudentId INT NOT NULL,
+    AcademicYear VARCHAR(20) NOT NULL,
+    Term VARCHAR(50) NOT NULL,
+    Class VARCHAR(50) NOT NULL,
+    Stream VARCHAR(50) NULL,
+    Category VARCHAR(50) NULL
+)
+GO

@@ -4,6 +4,9 @@
 set -eo pipefail
 cd "$(dirname "$0")"
 source scripts/services.sh
+dotnet build 002_DalmeTor/src -v q --nologo -clp:ErrorsOnly
 start_services
 cd 002_DalmeTor/src
-dotnet run
+dotnet bin/Debug/net10.0/SchoolEasy.Api.dll &
+PIDS+=($!)
+wait $!

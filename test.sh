@@ -4,6 +4,6 @@
 set -eo pipefail
 cd "$(dirname "$0")"
 source scripts/services.sh
-dotnet build SchoolEasy.slnx -v q --nologo
+dotnet build SchoolEasy.slnx -v q --nologo -clp:ErrorsOnly
 start_services
 dotnet test 002_DalmeTor/tests/SchoolEasy.Api.Tests --no-build -v q --nologo

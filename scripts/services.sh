@@ -49,5 +49,6 @@ start_standin() {
 
 start_services() {
   trap stop_services EXIT
+  trap 'exit 130' INT TERM
   start_mariadb && start_standin
 }

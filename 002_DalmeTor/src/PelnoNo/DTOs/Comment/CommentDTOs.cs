@@ -17,14 +17,8 @@ namespace PelnoNo.DTOs.Comment
         public bool IsActive { get; set; } = true;
     }
 
-    public class UpdateCommentDescriptorDTO
+    public class UpdateCommentDescriptorDTO : CommentDescriptorDTO
     {
-        public int CommentDescriptorId { get; set; }
-        public int AcademicYear { get; set; }
-        public string? Term { get; set; }
-        public string? Class { get; set; }
-        public string? CommentType { get; set; }
-        public bool IsActive { get; set; } = true;
     }
 
     /// <summary>

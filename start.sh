@@ -6,7 +6,9 @@ cd "$(dirname "$0")"
 source scripts/services.sh
 dotnet build 002_DalmeTor/src -v q --nologo -clp:ErrorsOnly
 start_services
-cd 002_DalmeTor/src
-dotnet bin/Debug/net10.0/SchoolEasy.Api.dll &
+# The build output folder holds appsettings.json and the database scripts; folders the API reads
+# relative to its working folder (photos) then stay out of the source tree.
+cd 002_DalmeTor/src/bin/Debug/net10.0
+dotnet SchoolEasy.Api.dll &
 PIDS+=($!)
 wait $!

@@ -117,14 +117,14 @@ public class AuthRepository
             users.Add(new UserDTO
             {
                 Id = reader.GetInt32(0),
-                Department = reader.GetString(1),
-                Section = reader.GetString(2),
-                Role = reader.GetString(3),
-                Username = reader.GetString(4),
-                Status = reader.GetString(5),
+                Department = reader.IsDBNull(1) ? null : reader.GetString(1),
+                Section = reader.IsDBNull(2) ? null : reader.GetString(2),
+                Role = reader.IsDBNull(3) ? null : reader.GetString(3),
+                Username = reader.IsDBNull(4) ? null : reader.GetString(4),
+                Status = reader.IsDBNull(5) ? null : reader.GetString(5),
                 DateTime = reader.GetDateTime(6),
-                Email = reader.GetString(7),
-                Telephone = reader.GetString(8)
+                Email = reader.IsDBNull(7) ? null : reader.GetString(7),
+                Telephone = reader.IsDBNull(8) ? null : reader.GetString(8)
             });
         }
 
@@ -176,14 +176,14 @@ public class AuthRepository
             return new UserDTO
             {
                 Id = reader.GetInt32(0),
-                Department = reader.GetString(1),
-                Section = reader.GetString(2),
-                Role = reader.GetString(3),
-                Username = reader.GetString(4),
-                Status = reader.GetString(5),
+                Department = reader.IsDBNull(1) ? null : reader.GetString(1),
+                Section = reader.IsDBNull(2) ? null : reader.GetString(2),
+                Role = reader.IsDBNull(3) ? null : reader.GetString(3),
+                Username = reader.IsDBNull(4) ? null : reader.GetString(4),
+                Status = reader.IsDBNull(5) ? null : reader.GetString(5),
                 DateTime = reader.GetDateTime(6),
-                Email = reader.GetString(7),
-                Telephone = reader.GetString(8)
+                Email = reader.IsDBNull(7) ? null : reader.GetString(7),
+                Telephone = reader.IsDBNull(8) ? null : reader.GetString(8)
             };
         }
 

@@ -116,17 +116,19 @@ public class AdminTests(ApiFixture api)
     }
 
     [Fact]
-    public async Task Subjects_are_saved_by_code_listed_and_deleted()
+    public async Task Subjects_are_saved_edited_by_id_and_deleted()
     {
         var code = ApiFixture.Unique("S")[..7];
         Assert.Equal(HttpStatusCode.OK, (await api.Client.PostAsJsonAsync("/api/Admin/subjects", new { subjectCode = code, subjectName = "Biology" })).StatusCode);
         var subject = Assert.Single((await Data("/api/Admin/subjects")).EnumerateArray(), s => s.GetProperty("subjectCode").GetString() == code);
         var id = subject.GetProperty("subjectId").GetInt32();
 
-        // Saving the same code again renames the existing subject.
-        await api.Client.PostAsJsonAsync("/api/Admin/subjects", new { subjectId = id, subjectCode = code, subjectName = "Life Science" });
-        Assert.Equal("Life Science", (await Data($"/api/Admin/subjects/{id}")).GetProperty("subjectName").GetString());
-        Assert.Single((await Data("/api/Admin/subjects")).EnumerateArray(), s => s.GetProperty("subjectCode").GetString() == code);
+        // Saving with the subject's id edits that subject, its code included.
+        await api.Client.PostAsJsonAsync("/api/Admin/subjects", new { subjectId = id, subjectCode = code + "X", subjectName = "Life Science" });
+        var edited = await Data($"/api/Admin/subjects/{id}");
+        Assert.Equal("Life Science", edited.GetProperty("subjectName").GetString());
+        Assert.Equal(code + "X", edited.GetProperty("subjectCode").GetString());
+        Assert.DoesNotContain((await Data("/api/Admin/subjects")).EnumerateArray(), s => s.GetProperty("subjectCode").GetString() == code);
 
         Assert.Equal(HttpStatusCode.OK, (await api.Client.DeleteAsync($"/api/Admin/subjects/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await api.Client.GetAsync($"/api/Admin/subjects/{id}")).StatusCode);

@@ -11,8 +11,7 @@ namespace SchoolEasy.Api.Tests;
 
 /// <summary>
 /// The stored-procedure calls that have no route, through the classes as the program registers
-/// them. AdminRepository closes the context's connection after each call, so each call gets its
-/// own scope.
+/// them, each call in its own scope unless the test needs one scope.
 /// </summary>
 [Collection("api")]
 public class ProcedureTests(ApiFixture api)
@@ -100,8 +99,13 @@ public class ProcedureTests(ApiFixture api)
         var id = await Admin(r => r.SaveCommentAsync(comment));
         Assert.Equal("Work harder", (await Admin(r => r.GetCommentByIdAsync(id)))!.CommentText);
 
+        // An edit is saved under its id, within the same scope as the reload.
+        comment.CommentId = id;
         comment.CommentText = "Keep trying";
-        Assert.Equal(id, await Admin(r => r.SaveCommentAsync(comment)));
+        comment.MaxMark = 39;
+        var edited = await Admin(async r => (await r.SaveCommentAsync(comment), await r.GetCommentByIdAsync(id)));
+        Assert.Equal(id, edited.Item1);
+        Assert.Equal(39m, edited.Item2!.MaxMark);
         Assert.True(await Admin(r => r.SaveCommentsRangeAsync(new List<AdminCommentDTO>
         {
             new() { CommentId = id, AcademicYear = year, Term = "T1", Class = "S1", CommentType = "HM", MinMark = 0, MaxMark = 49, CommentText = "Batch edit", IsActive = true },
@@ -141,8 +145,10 @@ public class ProcedureTests(ApiFixture api)
 
         var user = await api.WithService<AuthRepository, UserDTO>(r => r.GetById(pending.Id));
         user.Telephone = "0711";
+        user.Email = null;
         Assert.True(await api.WithService<AuthRepository, bool>(r => r.Update(user)));
-        Assert.Equal("0711", (await api.WithService<AuthRepository, UserDTO>(r => r.GetById(pending.Id))).Telephone);
+        var updated = await api.WithService<AuthRepository, UserDTO>(r => r.GetById(pending.Id));
+        Assert.Equal(("0711", null), (updated.Telephone, updated.Email));
 
         var departments = await api.WithService<ILookupRepository, List<DalmeTor.Models.Lookups.DepartmentLookup>>(r => r.GetDepartmentsAsync());
         Assert.Equal(pending.Id, Assert.Single(departments, d => d.Department == department).Id);

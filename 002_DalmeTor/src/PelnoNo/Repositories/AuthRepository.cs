@@ -66,7 +66,7 @@ namespace PelnoNo.Repositories
             cmd.Parameters.AddWithValue("@Telephone", request.Telephone);
 
             await conn.OpenAsync();
-            var reader = await cmd.ExecuteReaderAsync();
+            using var reader = await cmd.ExecuteReaderAsync();
 
             // The procedure's first column must equal 1 for success; any other value, or no row at
             // all, means failure.

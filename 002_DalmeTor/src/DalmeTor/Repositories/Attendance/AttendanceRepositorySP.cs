@@ -353,11 +353,9 @@ namespace DalmeTor.Repositories.Attendance
             SET AcademicYear = {0}, HolidayName = {1}, HolidayDate = {2}, Description = {3}
             WHERE HolidayId = {4}";
 
-            // The UPDATE runs through SqlQueryRaw and its result is discarded. No row count is
-            // checked.
+            // The UPDATE runs as a non-query. No row count is checked.
             await _context.Database
-                .SqlQueryRaw<int>(sql, dto.AcademicYear, dto.HolidayName, dto.HolidayDate, dto.Description ?? string.Empty, holidayId)
-                .ToListAsync();
+                .ExecuteSqlRawAsync(sql, dto.AcademicYear, dto.HolidayName, dto.HolidayDate, dto.Description ?? string.Empty, holidayId);
 
             var result = await _context.Database
                 .SqlQueryRaw<PublicHolidayDTO>("SELECT HolidayId, AcademicYear, HolidayName, HolidayDate, Description, CreatedDate FROM AttPublicHoliday WHERE HolidayId = {0}", holidayId)
@@ -373,11 +371,8 @@ namespace DalmeTor.Repositories.Attendance
 
             var sql = "DELETE FROM AttPublicHoliday WHERE HolidayId = {0}";
 
-            // The DELETE runs through SqlQueryRaw and the affected-row count is not read.
-            await _context.Database.SqlQueryRaw<int>(sql, holidayId).ToListAsync();
-
-            // Returns true whether or not a row was deleted.
-            return true;
+            // The DELETE runs as a non-query; true only when a row was deleted.
+            return await _context.Database.ExecuteSqlRawAsync(sql, holidayId) > 0;
         }
 
         public async Task<IEnumerable<SchoolActivityDTO>> GetSchoolActivitiesAsync(string academicYear)
@@ -429,8 +424,7 @@ namespace DalmeTor.Repositories.Attendance
             WHERE ActivityId = {5}";
 
             await _context.Database
-                .SqlQueryRaw<int>(sql, dto.AcademicYear, dto.ActivityName, dto.ActivityDate, dto.Description ?? string.Empty, dto.ActivityType, activityId)
-                .ToListAsync();
+                .ExecuteSqlRawAsync(sql, dto.AcademicYear, dto.ActivityName, dto.ActivityDate, dto.Description ?? string.Empty, dto.ActivityType, activityId);
 
             var result = await _context.Database
                 .SqlQueryRaw<SchoolActivityDTO>("SELECT ActivityId, AcademicYear, ActivityName, ActivityDate, Description, ActivityType, CreatedDate FROM AttSchoolActivity WHERE ActivityId = {0}", activityId)
@@ -446,11 +440,8 @@ namespace DalmeTor.Repositories.Attendance
 
             var sql = "DELETE FROM AttSchoolActivity WHERE ActivityId = {0}";
 
-            // The affected-row count is not read.
-            await _context.Database.SqlQueryRaw<int>(sql, activityId).ToListAsync();
-
-            // Returns true whether or not a row existed.
-            return true;
+            // True only when a row was deleted.
+            return await _context.Database.ExecuteSqlRawAsync(sql, activityId) > 0;
         }
 
         public async Task<IEnumerable<StudentAttendanceDTO>> GetStudentAttendanceByStudentAsync(string studentNumber, string academicYear, string term)

@@ -47,7 +47,7 @@ namespace DalmeTor.Repositories.Finance
 				 Items = allRecords,
 				 PageNo = pageNo,
 				 PageSize = pageSize,
-				 TotalCount = allRecords.Count
+				 TotalCount = (await GetAllFeeStructuresAsync()).Count()
 			 };
 		}
 
@@ -1019,7 +1019,7 @@ namespace DalmeTor.Repositories.Finance
                     ExpectedAmount = Convert.ToDecimal(reader["ExpectedAmount"]),
                     PaidAmount = Convert.ToDecimal(reader["PaidAmount"]),
                     PreviousBalance = Convert.ToDecimal(reader["PreviousBalance"]),
-                    ActionStatus = reader["ActionStatus"]?.ToString() ?? "PENDING"
+                    ActionStatus = reader["ActionStatus"] == DBNull.Value ? "PENDING" : reader["ActionStatus"].ToString()
                 });
             }
 

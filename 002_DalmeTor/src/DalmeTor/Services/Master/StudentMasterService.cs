@@ -119,7 +119,9 @@ namespace DalmeTor.Services.Master
 
         public async Task<StudentMasterDTOs> CreateStudentAsync(StudentCreateDTO dto)
         {
-            // Goes straight to the upsert with the number from the DTO, unnormalized.
+            // The number is stored in the same normalized form that the lookups use.
+            if (dto.StudentNumber != null)
+                dto.StudentNumber = NormalizeStudentNumber(dto.StudentNumber);
             var result = await _repository.UpsertStudentMasterAsync(dto);
             return result;
         }

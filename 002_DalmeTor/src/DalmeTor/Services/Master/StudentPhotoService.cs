@@ -49,8 +49,7 @@ namespace PelnoNo.Services.Master
         }
 
         /// <summary>
-        /// academicYear, term, className, stream and category are accepted but never sent to the
-        /// procedure; only paging, search and status filter the rows.
+        /// Paging, search, status, academic year, term, class, stream and category filter the rows.
         /// </summary>
         public async Task<IEnumerable<StudentPhotoGridItemDTO>> GetStudentsWithPhotoInfoAsync(
             int? lastStudentId = null,
@@ -80,6 +79,11 @@ namespace PelnoNo.Services.Master
                 AddParameter(command, "@PageSize", pageSize);
                 AddParameter(command, "@Search", search ?? (object)DBNull.Value);
                 AddParameter(command, "@Status", status ?? (object)DBNull.Value);
+                AddParameter(command, "@AcademicYear", academicYear);
+                AddParameter(command, "@Term", term);
+                AddParameter(command, "@Class", className);
+                AddParameter(command, "@Stream", stream);
+                AddParameter(command, "@Category", category);
 
                 var students = new List<StudentPhotoGridItemDTO>();
 
@@ -120,8 +124,7 @@ namespace PelnoNo.Services.Master
             }
         }
         /// <summary>
-        /// Groups by class, stream and category. The group's AcademicYear carries the class value
-        /// and Term is always empty.
+        /// Groups by academic year, term, class, stream and category.
         /// </summary>
         public async Task<IEnumerable<StudentPhotoGroupedDTO>> GetGroupedStudentPhotosAsync(
             string? academicYear = null,
@@ -174,6 +177,8 @@ namespace PelnoNo.Services.Master
                         DefaultClass = rowClass,
                         DefaultStream = rowStream,
                         Category = rowCategory,
+                        AcademicYear = rowAcademicYear,
+                        Term = rowTerm,
                         FullName = $"{lastName} {firstName}{(string.IsNullOrEmpty(otherNames) ? "" : " " + otherNames)}",
                         PhotoFileName = ComputePhotoFileName(lastName, firstName, otherNames),
                         PhotoDirectory = ComputePhotoDirectory(rowClass ?? "", rowStream)
@@ -185,8 +190,8 @@ namespace PelnoNo.Services.Master
                 return students
                     .GroupBy(s => new
                     {
-                        AcademicYear = s.DefaultClass,
-                        Term = "",
+                        AcademicYear = s.AcademicYear,
+                        Term = s.Term,
                         Class = s.DefaultClass,
                         Stream = s.DefaultStream,
                         Category = s.Category
@@ -295,20 +300,24 @@ namespace PelnoNo.Services.Master
         }
 
         /// <summary>
-        /// The class name is ignored; the path is always BasePath\ClassFolder, plus the stream when
-        /// it is non-empty. With the defaults and stream "EAST" this gives
-        /// D:\SCHOOLEASY_PHOTOS\CLASS\EAST.
+        /// BasePath\class\stream; an empty class or stream takes the ClassFolder or StreamFolder name.
+        /// With the defaults, class "S2" and stream "EAST" this gives D:\SCHOOLEASY_PHOTOS\S2\EAST,
+        /// and with no stream D:\SCHOOLEASY_PHOTOS\S2\STREAM.
         /// </summary>
         public string ComputePhotoDirectory(string className, string stream)
         {
             var photoBasePath = _photoBasePath;
-            var classFolder = _classFolder;
+            var classFolder = string.IsNullOrEmpty(className) ? _classFolder : className;
 
             var directory = Path.Combine(photoBasePath, classFolder);
 
             if (!string.IsNullOrEmpty(stream))
             {
                 directory = Path.Combine(directory, stream);
+            }
+            else
+            {
+                directory = Path.Combine(directory, _streamFolder);
             }
 
             return directory;

@@ -15,6 +15,8 @@ namespace PelnoNo.DTOs.Master
         public string? DefaultStream { get; set; }
         public string? DefaultHouse { get; set; }
         public string? Category { get; set; }
+        public string? AcademicYear { get; set; }
+        public string? Term { get; set; }
         public string FullName { get; set; } = string.Empty;
         public string PhotoFileName { get; set; } = string.Empty;
         public string PhotoDirectory { get; set; } = string.Empty;

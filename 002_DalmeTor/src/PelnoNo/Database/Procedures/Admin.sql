@@ -15,13 +15,10 @@ BEGIN
 END
 GO
 
--- An output parameter arrives without a value, so an existing subject is found by its code:
--- its name is updated, otherwise a new subject is added. Either way p_SubjectId returns its id.
+-- A subject id of 0 or NULL adds a subject, any other updates that subject. Either way
+-- p_SubjectId returns its id.
 CREATE OR REPLACE PROCEDURE asstsp_SaveSubject(INOUT p_SubjectId INT, IN p_SubjectCode VARCHAR(20), IN p_SubjectName VARCHAR(100))
 BEGIN
-    IF IFNULL(p_SubjectId, 0) = 0 THEN
-        SELECT SubjectId INTO p_SubjectId FROM asst_Subject WHERE SubjectCode = p_SubjectCode;
-    END IF;
     IF IFNULL(p_SubjectId, 0) = 0 THEN
         INSERT INTO asst_Subject (SubjectCode, SubjectName) VALUES (p_SubjectCode, p_SubjectName);
         SET p_SubjectId = LAST_INSERT_ID();
@@ -228,17 +225,12 @@ BEGIN
 END
 GO
 
--- An output parameter arrives without a value, so a comment is found by its period, class, type
--- and mark range: its text is updated, otherwise a new comment is added. p_CommentId returns its id.
+-- A comment id of 0 or NULL adds a comment, any other updates that comment. p_CommentId returns
+-- its id.
 CREATE OR REPLACE PROCEDURE asstsp_SaveComment(INOUT p_CommentId INT, IN p_AcademicYear VARCHAR(20), IN p_Term VARCHAR(50),
     IN p_Class VARCHAR(50), IN p_CommentType VARCHAR(50), IN p_MinMark DECIMAL(5,2), IN p_MaxMark DECIMAL(5,2),
     IN p_CommentText VARCHAR(500), IN p_IsActive BOOLEAN)
 BEGIN
-    IF IFNULL(p_CommentId, 0) = 0 THEN
-        SELECT MIN(CommentId) INTO p_CommentId FROM asst_Comment
-        WHERE AcademicYear = p_AcademicYear AND Term = p_Term AND Class <=> p_Class
-          AND CommentType = p_CommentType AND MinMark = p_MinMark AND MaxMark = p_MaxMark;
-    END IF;
     IF IFNULL(p_CommentId, 0) = 0 THEN
         INSERT INTO asst_Comment (AcademicYear, Term, Class, CommentType, MinMark, MaxMark, CommentText, IsActive)
         VALUES (p_AcademicYear, p_Term, p_Class, p_CommentType, p_MinMark, p_MaxMark, p_CommentText, IFNULL(p_IsActive, 1));

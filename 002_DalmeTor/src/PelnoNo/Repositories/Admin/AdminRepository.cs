@@ -209,9 +209,9 @@ namespace PelnoNo.Repositories.Admin
 
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -301,9 +301,9 @@ namespace PelnoNo.Repositories.Admin
 
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -377,9 +377,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -414,9 +414,9 @@ namespace PelnoNo.Repositories.Admin
 
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -465,9 +465,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -499,9 +499,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -538,9 +538,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -575,9 +575,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -609,9 +609,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -646,9 +646,9 @@ namespace PelnoNo.Repositories.Admin
 
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -728,9 +728,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -779,9 +779,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -877,9 +877,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -962,9 +962,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -1003,9 +1003,9 @@ namespace PelnoNo.Repositories.Admin
 
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -1072,9 +1072,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -1164,9 +1164,9 @@ namespace PelnoNo.Repositories.Admin
 
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -1208,9 +1208,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -1252,9 +1252,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -1265,7 +1265,7 @@ namespace PelnoNo.Repositories.Admin
                         var outputParam = command.CreateParameter();
                         outputParam.ParameterName = "@SubjectId";
                         outputParam.DbType = DbType.Int32;
-                        outputParam.Direction = ParameterDirection.Output;
+                        outputParam.Direction = ParameterDirection.InputOutput;
                         outputParam.Value = dto.SubjectId; // Pass current value
                         command.Parameters.Add(outputParam);
 
@@ -1316,9 +1316,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -1458,9 +1458,9 @@ namespace PelnoNo.Repositories.Admin
 
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -1557,9 +1557,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -1606,9 +1606,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -1619,7 +1619,7 @@ namespace PelnoNo.Repositories.Admin
                         var outputParam = command.CreateParameter();
                         outputParam.ParameterName = "@CommentId";
                         outputParam.DbType = DbType.Int32;
-                        outputParam.Direction = ParameterDirection.Output;
+                        outputParam.Direction = ParameterDirection.InputOutput;
                         outputParam.Value = comment.CommentId; // Pass current value
                         command.Parameters.Add(outputParam);
 
@@ -1733,9 +1733,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -1767,9 +1767,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     // The batch stored procedure asstsp_SaveCommentsBatch accepts
                     // the comments as a JSON string.
@@ -1822,9 +1822,9 @@ namespace PelnoNo.Repositories.Admin
 
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -1928,9 +1928,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -2004,9 +2004,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {
@@ -2071,9 +2071,9 @@ namespace PelnoNo.Repositories.Admin
         {
             try
             {
-                using (var connection = _context.Database.GetDbConnection())
+                var connection = _context.Database.GetDbConnection();
                 {
-                    await connection.OpenAsync();
+                    await _context.Database.OpenConnectionAsync();
 
                     using (var command = connection.CreateCommand())
                     {

@@ -4,11 +4,11 @@
 set -eo pipefail
 cd "$(dirname "$0")"
 source scripts/services.sh
-dotnet build 002_DalmeTor/src -v q --nologo -clp:ErrorsOnly
+dotnet build DalmeTor/src -v q --nologo -clp:ErrorsOnly
 start_services
 # The build output folder holds appsettings.json and the database scripts; folders the API reads
 # relative to its working folder (photos) then stay out of the source tree.
-cd 002_DalmeTor/src/bin/Debug/net10.0
+cd DalmeTor/src/bin/Debug/net10.0
 dotnet SchoolEasy.Api.dll &
 PIDS+=($!)
 wait $!

@@ -6,4 +6,4 @@ cd "$(dirname "$0")"
 source scripts/services.sh
 dotnet build SchoolEasy.slnx -v q --nologo -clp:ErrorsOnly
 start_services
-dotnet test 002_DalmeTor/tests/SchoolEasy.Api.Tests --no-build -v q --nologo
+dotnet test DalmeTor/tests/SchoolEasy.Api.Tests --no-build -v q --nologo

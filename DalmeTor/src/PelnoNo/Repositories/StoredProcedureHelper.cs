@@ -1,7 +1,7 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using PelnoNo.Data;
-using System.Data; // Add this for ParameterDirection
+using System.Data;
 
 namespace PelnoNo.Repositories
 {
@@ -24,11 +24,9 @@ namespace PelnoNo.Repositories
             // Values are bound by position as @p0, @p1 and so on, so the tuple names are ignored
             // here and the order must follow the procedure's signature.
             var sql = BuildStoredProcedureCall(storedProcedureName, parameters);
-            var result = await context.Set<T>()
+            return await context.Set<T>()
                 .FromSqlRaw(sql, CreateStoredProcedureParameters(parameters))
                 .ToListAsync();
-
-            return result;
         }
 
         public static async Task<T?> ExecuteStoredProcedureSingleAsync<T>(
@@ -111,11 +109,9 @@ namespace PelnoNo.Repositories
             params (string parameterName, object? value)[] parameters)
             where T : class
         {
-            var result = await context.Set<T>()
+            return await context.Set<T>()
                 .FromSqlRaw(sqlQuery, CreateQueryParameters(parameters))
                 .ToListAsync();
-
-            return result;
         }
 
         private static string BuildStoredProcedureCall(string storedProcedureName, params (string parameterName, object? value)[] parameters)

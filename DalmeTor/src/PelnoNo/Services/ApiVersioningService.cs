@@ -228,8 +228,7 @@ namespace PelnoNo.Services
             // "/api/v2/grades" gives "v2"; no check is made that this version exists or is active.
             if (path.StartsWith("/api/v"))
             {
-                var segment = path.Split('/')[2];
-                return segment;
+                return path.Split('/')[2];
             }
 
             return _cachedDefaultVersion ?? "v1";

@@ -43,7 +43,7 @@ namespace PelnoNo.Services
                 // A missing id is reported as an Error response, not as Ok with a null payload.
                 if (descriptor == null)
                 {
-                    return ApiResponseDTO<GradeDescriptorDTO?>.Error($"Descriptor not found");
+                    return ApiResponseDTO<GradeDescriptorDTO?>.Error("Descriptor not found");
                 }
 
                 return ApiResponseDTO<GradeDescriptorDTO?>.Ok(descriptor);

@@ -69,7 +69,7 @@ namespace PelnoNo.Repositories.Admin
 
             // The DTO is projected in the query, so only these columns are read. NULL strings
             // become "", which means callers never see null text fields.
-            var users = await query
+            return await query
                 .Select(x => new UserAccountDTO
                 {
                     Id = x.Id,
@@ -83,8 +83,6 @@ namespace PelnoNo.Repositories.Admin
                 })
                 .OrderByDescending(x => x.Id)
                 .ToListAsync();
-
-            return users;
         }
 
         /// <summary>
@@ -655,7 +653,7 @@ namespace PelnoNo.Repositories.Admin
                         command.CommandText = "asstsp_GetGradeScales";
                         command.CommandType = CommandType.StoredProcedure;
 
-                        // CRITICAL: The stored procedure expects exactly 3 parameters
+                        // The stored procedure expects exactly 3 parameters
                         // @GradeLevel, @LevelType, @Grade
 
                         // Parameter 1: @GradeLevel
@@ -663,9 +661,8 @@ namespace PelnoNo.Repositories.Admin
                         gradeLevelParam.ParameterName = "@GradeLevel";
                         gradeLevelParam.DbType = DbType.String;
                         gradeLevelParam.Size = 50;
-                        // Whitespace-only values are sent as DBNull, the same as missing ones. The
-                        // null-forgiving cast is safe here because the check above has already
-                        // ruled out null.
+                        // Whitespace-only values are sent as DBNull, the same as missing ones; the
+                        // check rules out a null filter before filter.GradeLevel is read.
                         gradeLevelParam.Value = !string.IsNullOrWhiteSpace(filter?.GradeLevel)
                             ? (object)filter.GradeLevel
                             : DBNull.Value;
@@ -737,7 +734,6 @@ namespace PelnoNo.Repositories.Admin
                         command.CommandText = "asstsp_GetGradeScaleById";
                         command.CommandType = CommandType.StoredProcedure;
 
-                        // CRITICAL: Add ONLY this parameter
                         var param = command.CreateParameter();
                         param.ParameterName = "@GradeId";
                         param.DbType = DbType.Int32;
@@ -788,7 +784,7 @@ namespace PelnoNo.Repositories.Admin
                         command.CommandText = "asstsp_InsertGradeScale";
                         command.CommandType = CommandType.StoredProcedure;
 
-                        // CRITICAL: Add ALL 7 parameters in the correct order
+                        // All 7 parameters, in the procedure's order
                         // First, the OUTPUT parameter (TARGET_GRADE_ID)
                         var outputParam = command.CreateParameter();
                         // This output parameter has no input value. Only its value after execution
@@ -886,7 +882,7 @@ namespace PelnoNo.Repositories.Admin
                         command.CommandText = "asstsp_UpdateGradeScale";
                         command.CommandType = CommandType.StoredProcedure;
 
-                        // CRITICAL: Add ALL 7 parameters
+                        // All 7 parameters
                         // Parameter 1: GradeId
                         var gradeIdParam = command.CreateParameter();
                         gradeIdParam.ParameterName = "@GradeId";
@@ -1014,7 +1010,7 @@ namespace PelnoNo.Repositories.Admin
 
                         using (var reader = await command.ExecuteReaderAsync())
                         {
-                            // CRITICAL: The stored procedure returns a table with Value and Category columns
+                            // The stored procedure returns a table with Value and Category columns
                             // Column 0 = Value, Column 1 = Category
                             while (await reader.ReadAsync())
                             {
@@ -1081,7 +1077,7 @@ namespace PelnoNo.Repositories.Admin
                         command.CommandText = "asstsp_InsertRemark";
                         command.CommandType = CommandType.StoredProcedure;
 
-                        // CRITICAL: Add ALL 5 parameters
+                        // All 5 parameters
                         // Parameter 1: DescriptorId
                         var descriptorIdParam = command.CreateParameter();
                         descriptorIdParam.ParameterName = "@DescriptorId";
@@ -1217,7 +1213,7 @@ namespace PelnoNo.Repositories.Admin
                         command.CommandText = "asstsp_GetSubjectById";
                         command.CommandType = CommandType.StoredProcedure;
 
-                        // Add parameter - CRITICAL: Parameter name must match stored procedure
+                        // The parameter name must match the stored procedure's
                         var param = command.CreateParameter();
                         param.ParameterName = "@SubjectId";
                         param.Value = subjectId;
@@ -1261,7 +1257,7 @@ namespace PelnoNo.Repositories.Admin
                         command.CommandText = "asstsp_SaveSubject";
                         command.CommandType = CommandType.StoredProcedure;
 
-                        // Add output parameter for new SubjectId (CRITICAL!)
+                        // Input/output parameter: the subject's id, assigned on insert
                         var outputParam = command.CreateParameter();
                         outputParam.ParameterName = "@SubjectId";
                         outputParam.DbType = DbType.Int32;
@@ -1345,7 +1341,6 @@ namespace PelnoNo.Repositories.Admin
         // ==================== HOLIDAYS ====================
 
         /// <summary>
-        /// 27. Get All Holidays
         /// Uses Entity Framework Core with projection to DTOs containing non-null strings
         /// </summary>
         public async Task<List<HolidayDTO>> GetHolidaysAsync()
@@ -1368,7 +1363,6 @@ namespace PelnoNo.Repositories.Admin
         }
 
         /// <summary>
-        /// 28. Get Holiday by ID
         /// Uses Entity Framework Core with projection to DTO containing non-null strings
         /// </summary>
         public async Task<HolidayDTO?> GetHolidayByIdAsync(int holidayId)
@@ -1391,7 +1385,6 @@ namespace PelnoNo.Repositories.Admin
         }
 
         /// <summary>
-        /// 29. Save Holiday
         /// Uses Entity Framework Core directly (ORM approach)
         /// </summary>
         public async Task<bool> SaveHolidayAsync(HolidayDTO dto)
@@ -1467,7 +1460,7 @@ namespace PelnoNo.Repositories.Admin
                         command.CommandText = "asstsp_GetComments";
                         command.CommandType = CommandType.StoredProcedure;
 
-                        // CRITICAL: This stored procedure expects BOTH @AcademicYear and @Term
+                        // This stored procedure expects both @AcademicYear and @Term
                         // Parameter 1: @AcademicYear
                         var academicYearParam = command.CreateParameter();
                         academicYearParam.ParameterName = "@AcademicYear";
@@ -1615,7 +1608,7 @@ namespace PelnoNo.Repositories.Admin
                         command.CommandText = "asstsp_SaveComment";
                         command.CommandType = CommandType.StoredProcedure;
 
-                        // CRITICAL: Add OUTPUT parameter FIRST for @CommentId
+                        // The @CommentId input/output parameter comes first
                         var outputParam = command.CreateParameter();
                         outputParam.ParameterName = "@CommentId";
                         outputParam.DbType = DbType.Int32;
@@ -1780,7 +1773,7 @@ namespace PelnoNo.Repositories.Admin
                         command.CommandType = CommandType.StoredProcedure;
 
                         // Convert list to JSON - serialize it as a string
-                        var jsonArray = System.Text.Json.JsonSerializer.Serialize(comments.Select(c => new
+                        var jsonArray = JsonSerializer.Serialize(comments.Select(c => new
                         {
                             commentId = c.CommentId,
                             academicYear = c.AcademicYear,
@@ -1833,8 +1826,7 @@ namespace PelnoNo.Repositories.Admin
 
                         using (var reader = await command.ExecuteReaderAsync())
                         {
-                            // Use column names instead of indexes
-                            // Create a dictionary of column names to their positions
+                            // Columns are read by name, through a dictionary of column names
                             var schema = reader.GetSchemaTable();
                             // Schema row i describes the column at ordinal i, so this dictionary
                             // maps each name to its ordinal. A repeated name keeps the last
@@ -2013,7 +2005,7 @@ namespace PelnoNo.Repositories.Admin
                         command.CommandText = "asstsp_SaveTerm";
                         command.CommandType = CommandType.StoredProcedure;
 
-                        // CRITICAL: This stored procedure expects exactly 5 parameters
+                        // This stored procedure expects exactly 5 parameters
                         // Parameter 1: @AcademicYear
                         var yearParam = command.CreateParameter();
                         yearParam.ParameterName = "@AcademicYear";
@@ -2113,15 +2105,13 @@ namespace PelnoNo.Repositories.Admin
             // Students and teachers are counted by IsActive, not by Status, so users still PENDING
             // are included. Role text must match "Student" or "Teacher" exactly. All invoices are
             // counted, with no filter.
-            var stats = new DashboardStatisticsDTO
+            return new DashboardStatisticsDTO
             {
                 TotalStudents = await _context.Users.CountAsync(u => u.Role == "Student" && u.IsActive),
                 TotalTeachers = await _context.Users.CountAsync(u => u.Role == "Teacher" && u.IsActive),
                 TotalPapers = await _context.AsstPaperComponents.CountAsync(p => p.IsActive),
                 TotalTransactions = await _context.FinInvoices.CountAsync()
             };
-
-            return stats;
         }
     }
 }

@@ -11,7 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace PelnoNo.Services.Master 
+namespace PelnoNo.Services.Master
 {
     /// <summary>
     /// Builds photo grid rows and the expected photo path and file name for each student. Paths
@@ -306,10 +306,9 @@ namespace PelnoNo.Services.Master
         /// </summary>
         public string ComputePhotoDirectory(string className, string stream)
         {
-            var photoBasePath = _photoBasePath;
             var classFolder = string.IsNullOrEmpty(className) ? _classFolder : className;
 
-            var directory = Path.Combine(photoBasePath, classFolder);
+            var directory = Path.Combine(_photoBasePath, classFolder);
 
             if (!string.IsNullOrEmpty(stream))
             {

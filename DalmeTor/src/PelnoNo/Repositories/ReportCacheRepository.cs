@@ -50,7 +50,7 @@ namespace PelnoNo.Repositories
         /// Status in that column order; a reordered or null column throws and is rewrapped below.
         /// </summary>
         public async Task<DTOs.Assessment.ReportCache.CacheRefreshResultDto> RefreshCacheAsync(
-            string academicYear, string term, string class_, string stream, bool refreshAll = false)
+            string academicYear, string term, string className, string stream, bool refreshAll = false)
         {
             try
             {
@@ -67,7 +67,7 @@ namespace PelnoNo.Repositories
 
                 AddParameter(command, "@AcademicYear", DbType.String, 20, academicYear);
                 AddParameter(command, "@Term", DbType.String, 20, term);
-                AddParameter(command, "@Class", DbType.String, 50, class_);
+                AddParameter(command, "@Class", DbType.String, 50, className);
                 AddParameter(command, "@Stream", DbType.String, 50, stream);
                 // Uses the bool overload, so @RefreshAll always carries a value and is never sent
                 // as null.
@@ -222,7 +222,7 @@ namespace PelnoNo.Repositories
         /// A null stream counts every stream of the class. Distinct students are counted, so a
         /// student with several subject rows counts once.
         /// </summary>
-        public async Task<int> GetCachedStudentCountAsync(string academicYear, string term, string class_, string? stream = null)
+        public async Task<int> GetCachedStudentCountAsync(string academicYear, string term, string className, string? stream = null)
         {
             try
             {
@@ -241,7 +241,7 @@ namespace PelnoNo.Repositories
 
                 AddParameter(command, "@AcademicYear", DbType.String, 20, academicYear);
                 AddParameter(command, "@Term", DbType.String, 20, term);
-                AddParameter(command, "@Class", DbType.String, 50, class_);
+                AddParameter(command, "@Class", DbType.String, 50, className);
                 // A null stream goes as DBNull, which makes "@Stream IS NULL" true in the query
                 // and drops the stream filter.
                 AddParameter(command, "@Stream", DbType.String, 50, stream);
@@ -258,9 +258,9 @@ namespace PelnoNo.Repositories
         /// "Valid" only means at least one cached student exists for the filters; how old the rows
         /// are is not checked.
         /// </summary>
-        public async Task<bool> IsCacheValidForFiltersAsync(string academicYear, string term, string class_, string? stream = null)
+        public async Task<bool> IsCacheValidForFiltersAsync(string academicYear, string term, string className, string? stream = null)
         {
-            var count = await GetCachedStudentCountAsync(academicYear, term, class_, stream);
+            var count = await GetCachedStudentCountAsync(academicYear, term, className, stream);
             return count > 0;
         }
 
@@ -269,7 +269,7 @@ namespace PelnoNo.Repositories
         /// cache. Returns false when nothing matched, and this is not treated as an error.
         /// </summary>
         public async Task<bool> ClearCacheAsync(string? academicYear = null, string? term = null,
-                                                string? class_ = null, string? stream = null)
+                                                string? className = null, string? stream = null)
         {
             try
             {
@@ -287,7 +287,7 @@ namespace PelnoNo.Repositories
 
                 AddParameter(command, "@AcademicYear", DbType.String, 20, academicYear);
                 AddParameter(command, "@Term", DbType.String, 20, term);
-                AddParameter(command, "@Class", DbType.String, 50, class_);
+                AddParameter(command, "@Class", DbType.String, 50, className);
                 AddParameter(command, "@Stream", DbType.String, 50, stream);
 
                 var rowsAffected = await command.ExecuteNonQueryAsync();

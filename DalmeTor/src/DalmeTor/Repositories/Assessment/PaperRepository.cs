@@ -91,13 +91,13 @@ namespace DalmeTor.Repositories.Assessment
             command.CommandText = "asst_GetSubjectPapersBySubjectCode";
             command.CommandType = CommandType.StoredProcedure;
             
-            var param1 = command.CreateParameter();
-            param1.ParameterName = "@SubjectCode";
+            var param = command.CreateParameter();
+            param.ParameterName = "@SubjectCode";
             // A null subjectCode is sent as DBNull so the procedure receives a SQL NULL rather
             // than no value at all. What the procedure returns for NULL is decided inside the
             // procedure.
-            param1.Value = subjectCode ?? (object)DBNull.Value;
-            command.Parameters.Add(param1);
+            param.Value = subjectCode ?? (object)DBNull.Value;
+            command.Parameters.Add(param);
             
             await _context.Database.OpenConnectionAsync(cancellationToken);
             using var reader = await command.ExecuteReaderAsync(cancellationToken);

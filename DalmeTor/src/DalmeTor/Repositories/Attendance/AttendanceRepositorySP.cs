@@ -255,11 +255,9 @@ namespace DalmeTor.Repositories.Attendance
                 { "@Year", year }
             };
 
-            var result = await _context.Database
+            return await _context.Database
                 .SqlQueryRaw<AttendanceCalendarDTO>(sql, parameters.Select(p => new SqlParameter(p.Key, p.Value)).ToArray())
                 .ToListAsync();
-
-            return result;
         }
 
         public async Task<DashboardSummaryDTO> GetDashboardSummaryAsync(string academicYear, string term)
@@ -308,11 +306,9 @@ namespace DalmeTor.Repositories.Attendance
             // sent as a parameter value.
             var sql = "SELECT HolidayId, AcademicYear, HolidayName, HolidayDate, Description, CreatedDate FROM AttPublicHoliday WHERE AcademicYear = {0} ORDER BY HolidayDate";
 
-            var result = await _context.Database
+            return await _context.Database
                 .SqlQueryRaw<PublicHolidayDTO>(sql, academicYear)
                 .ToListAsync();
-
-            return result;
         }
 
         public async Task<PublicHolidayDTO> CreatePublicHolidayAsync(PublicHolidayCreateDTO dto)
@@ -381,11 +377,9 @@ namespace DalmeTor.Repositories.Attendance
 
             var sql = "SELECT ActivityId, AcademicYear, ActivityName, ActivityDate, Description, ActivityType, CreatedDate FROM AttSchoolActivity WHERE AcademicYear = {0} ORDER BY ActivityDate";
 
-            var result = await _context.Database
+            return await _context.Database
                 .SqlQueryRaw<SchoolActivityDTO>(sql, academicYear)
                 .ToListAsync();
-
-            return result;
         }
 
         public async Task<SchoolActivityDTO> CreateSchoolActivityAsync(SchoolActivityCreateDTO dto)
@@ -466,11 +460,9 @@ namespace DalmeTor.Repositories.Attendance
                 { "@Term", term }
             };
 
-            var result = await _context.Database
+            return await _context.Database
                 .SqlQueryRaw<StudentAttendanceDTO>(sql, parameters.Select(p => new SqlParameter(p.Key, p.Value)).ToArray())
                 .ToListAsync();
-
-            return result;
         }
 
         public async Task<IEnumerable<AttendanceStatsDTO>> GetAttendanceStatsAsync(string academicYear, string term, string className, string? stream)
@@ -502,11 +494,9 @@ namespace DalmeTor.Repositories.Attendance
                 { "@Stream", stream ?? (object)DBNull.Value }
             };
 
-            var result = await _context.Database
+            return await _context.Database
                 .SqlQueryRaw<AttendanceStatsDTO>(sql, parameters.Select(p => new SqlParameter(p.Key, p.Value)).ToArray())
                 .ToListAsync();
-
-            return result;
         }
 
         public async Task<IEnumerable<MonthlyTrendDTO>> GetMonthlyTrendAsync(string academicYear, string studentNumber)
@@ -539,11 +529,9 @@ namespace DalmeTor.Repositories.Attendance
                 { "@StudentNumber", studentNumber }
             };
 
-            var result = await _context.Database
+            return await _context.Database
                 .SqlQueryRaw<MonthlyTrendDTO>(sql, parameters.Select(p => new SqlParameter(p.Key, p.Value)).ToArray())
                 .ToListAsync();
-
-            return result;
         }
 
         // ============ REPORTS ============
@@ -706,8 +694,7 @@ namespace DalmeTor.Repositories.Attendance
             await reader.NextResultAsync();
             // When the fourth set has no row, the default WeeklyOverallSummaryDTO from above is
             // returned, never null.
-            bool hasResult = await reader.ReadAsync();
-            if (hasResult)
+            if (await reader.ReadAsync())
             {
                 overallSummary = new WeeklyOverallSummaryDTO
                 {

@@ -37,14 +37,14 @@ namespace DalmeTor.Repositories.Finance
 
 		public async Task<PagedResultDTO<FeeStructureDTO>> GetAllFeeStructuresPagedAsync(int pageNo, int pageSize)
 		{
-			var allRecords = (await ExecuteStoredProcedureQueryAsync<FeeStructureDTO>(
+			var pageRecords = (await ExecuteStoredProcedureQueryAsync<FeeStructureDTO>(
 				"spfin_GetAllFeeStructures",
 				new SqlParameter("@PageNo", pageNo),
 				new SqlParameter("@PageSize", pageSize))).ToList();
 						   
 			 return new PagedResultDTO<FeeStructureDTO>
 			 {
-				 Items = allRecords,
+				 Items = pageRecords,
 				 PageNo = pageNo,
 				 PageSize = pageSize,
 				 TotalCount = (await GetAllFeeStructuresAsync()).Count()
@@ -476,7 +476,7 @@ namespace DalmeTor.Repositories.Finance
 
             cmd.Parameters.AddWithValue(
                 "@PaymentDate",
-                (object)(dto.PaymentDate == default ? DateTime.Now.Date : dto.PaymentDate.Date));
+                dto.PaymentDate == default ? DateTime.Now.Date : dto.PaymentDate.Date);
 
             cmd.Parameters.AddWithValue(
                 "@PaymentMethod",

@@ -122,8 +122,7 @@ namespace DalmeTor.Services.Master
             // The number is stored in the same normalized form that the lookups use.
             if (dto.StudentNumber != null)
                 dto.StudentNumber = NormalizeStudentNumber(dto.StudentNumber);
-            var result = await _repository.UpsertStudentMasterAsync(dto);
-            return result;
+            return await _repository.UpsertStudentMasterAsync(dto);
         }
 
         public async Task<StudentMasterDTOs> UpdateStudentAsync(string studentNumber, StudentCreateDTO dto)
@@ -141,8 +140,7 @@ namespace DalmeTor.Services.Master
 
             // Force student number to match route
             dto.StudentNumber = normalized;
-            var result = await _repository.UpsertStudentMasterAsync(dto);
-            return result;
+            return await _repository.UpsertStudentMasterAsync(dto);
         }
         /// <summary>
         /// Names are required and checked before any database call; EntryDate falls back to local

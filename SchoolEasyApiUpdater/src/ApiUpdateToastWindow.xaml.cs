@@ -1,4 +1,3 @@
-using SchoolEasyApiUpdater;
 using System.Windows;
 using System.Windows.Threading;
 

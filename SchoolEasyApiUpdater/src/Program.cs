@@ -62,9 +62,6 @@ internal class Program
             latestVersion =
                 pending.LatestVersion ?? "Unknown";
 
-            string releaseNotes =
-                pending.ReleaseNotes;
-
             if (!File.Exists(installerPath))
             {
                 return Fail(
@@ -160,7 +157,7 @@ internal class Program
             Run(
                 logFile,
                 "sc.exe",
-                "stop PelnoNo");
+                "stop " + ServiceName);
 
             Thread.Sleep(5000);
         }
@@ -197,7 +194,7 @@ internal class Program
             Run(
                 logFile,
                 "sc.exe",
-                "start PelnoNo");
+                "start " + ServiceName);
         }
     }
 
